@@ -132,8 +132,8 @@ static class Program
             AutomationElement content = null;
 
             // 1. Terminals expose their entire screen buffer as one text node.
-            string terminalName = Safe(() => root.Current.ClassName, "");
-            AutomationElement terminal = terminalName == "CASCADIA_HOSTING_WINDOW_CLASS" ? Safe(() =>
+            string windowClass = Safe(() => root.Current.ClassName, "");
+            AutomationElement terminal = windowClass == "CASCADIA_HOSTING_WINDOW_CLASS" ? Safe(() =>
                 root.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.ClassNameProperty, "TermControl")), null) : null;
             if (terminal != null)
             {
@@ -399,9 +399,9 @@ static class Program
         if (doc == null) return null;
         try
         {
-            var indexes = doc.FindAll(TreeScope.Descendants,
+            var edits = doc.FindAll(TreeScope.Descendants,
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit));
-            return indexes.Count == 0 ? null : indexes[indexes.Count - 1];
+            return edits.Count == 0 ? null : edits[edits.Count - 1];
         }
         catch { return null; }
     }
