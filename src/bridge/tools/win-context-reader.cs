@@ -139,7 +139,7 @@ static class Program
             {
                 // Strip the trailing blanks each row is padded with.
                 string terminalText = TextOf(terminal);
-                if (terminalText != null) terminalText = System.Text.RegularExpressions.Regex.Replace(terminalText, @"[ \t]+(?=\r?\n|$)", "");
+                if (terminalText != null) terminalText = Regex.Replace(terminalText, @"[ \t]+(?=\r?\n|$)", "");
                 if (Useful(terminalText)) { text = terminalText; source = "terminal"; }
                 else
                 {
@@ -359,13 +359,13 @@ static class Program
             object p;
             if (!bar.TryGetCurrentPattern(ValuePattern.Pattern, out p)) return;
             string url = ((ValuePattern)p).Current.Value ?? "";
-            url = System.Text.RegularExpressions.Regex.Replace(url.Trim(), @"^[a-z][a-z0-9+.-]*://", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            url = Regex.Replace(url.Trim(), @"^[a-z][a-z0-9+.-]*://", "", RegexOptions.IgnoreCase);
             if (url.Length == 0 || url.IndexOf(' ') >= 0) return;      // a query, not an address
             var parts = url.Split(new[] { '/', '?', '#' }, 3);
             string host = parts[0].ToLowerInvariant();
-            if (!System.Text.RegularExpressions.Regex.IsMatch(host, @"^[a-z0-9.-]+(:\d+)?$")) return;
+            if (!Regex.IsMatch(host, @"^[a-z0-9.-]+(:\d+)?$")) return;
             Set("urlHost", Clip(host, 80));
-            if (parts.Length > 1 && System.Text.RegularExpressions.Regex.IsMatch(parts[1], @"^[A-Za-z0-9_-]{1,24}$"))
+            if (parts.Length > 1 && Regex.IsMatch(parts[1], @"^[A-Za-z0-9_-]{1,24}$"))
                 Set("urlPath", parts[1].ToLowerInvariant());
         }
         catch { }
