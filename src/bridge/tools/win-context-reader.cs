@@ -432,14 +432,12 @@ static class Program
         request.Add(AutomationElement.IsExpandCollapsePatternAvailableProperty);
         request.Add(AutomationElement.IsValuePatternAvailableProperty);
         request.Add(AutomationElement.IsSelectionPatternAvailableProperty);
-        AutomationElementCollection found;
-        using (request.Activate()) found = scope.FindAll(TreeScope.Descendants, ControlCondition);
-        return found;
+        using (request.Activate()) return scope.FindAll(TreeScope.Descendants, ControlCondition);
     }
 
     static bool CachedFlag(AutomationElement element, AutomationProperty property)
     {
-        object flag = Safe(() => element.GetCachedPropertyValue(property), (object)false);
+        object flag = Safe(() => element.GetCachedPropertyValue(property), false);
         return flag is bool && (bool)flag;
     }
 
